@@ -1,0 +1,40 @@
+using System;
+using System.Data;
+
+namespace Melvinix  
+{
+    /// <summary>
+    /// Lists each calendar day from startDate to endDate, both included, as a row of Year, Month
+    /// and Day.
+    /// </summary>
+    public class GetDatesRange
+    {
+        public DataTable datesRange = new DataTable();
+
+        public GetDatesRange(DateTime startDate, DateTime endDate)
+        {
+
+            // When endDate is not after startDate, the table stays empty with no columns, so equal
+            // dates give no row at all.
+            if (endDate > startDate)
+            {
+                datesRange.Columns.Add("Year");
+                datesRange.Columns.Add("Month");
+                datesRange.Columns.Add("Day");
+
+                DateTime aDate = startDate;
+                do
+                {
+                    DataRow aRightRow = datesRange.NewRow();
+                    aRightRow["Year"] = aDate.Year;
+                    aRightRow["Month"] = aDate.Month;
+                    aRightRow["Day"] = aDate.Day;
+                    datesRange.Rows.Add(aRightRow);
+                    // Any time of day on startDate is kept. A day whose time is later than the
+                    // time on endDate is not added.
+                    aDate = aDate.AddDays(1);
+                } 
+                while (aDate <= endDate);
+            }
+        }
+    }  }
