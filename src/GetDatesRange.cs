@@ -14,9 +14,9 @@ namespace Melvinix
         public GetDatesRange(DateTime startDate, DateTime endDate)
         {
 
-            // When endDate is not after startDate, the table stays empty with no columns, so equal
-            // dates give no row at all.
-            if (endDate > startDate)
+            // When endDate is before startDate, the table stays empty with no columns; equal dates
+            // give their one day.
+            if (endDate >= startDate)
             {
                 datesRange.Columns.Add("Year");
                 datesRange.Columns.Add("Month");

@@ -204,7 +204,7 @@ namespace Melvinix
                     }
                     // A new Helvetica font with Cp1252 encoding is created for each chunk;
                     // characters outside that code page cannot be shown in this font.
-                    Chunk c = new Chunk(text, new iTextSharp.text.Font(BaseFont.CreateFont("Helvetica", "Cp1252", false), pdfFontSize, pdfFontStyle, BaseColor.BLACK));
+                    Chunk c = new Chunk(text, new iTextSharp.text.Font(BaseFont.CreateFont("Helvetica", "Cp1252", false), pdfFontSize, pdfFontStyle, BaseColor.Black));
                     switch (style)
                     {
                         case Styles.exposant:

@@ -1,5 +1,4 @@
 using System;
-using Anais;
 using System.Windows;
 using System.Collections.Generic;
 using System.Data;

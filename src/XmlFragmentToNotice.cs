@@ -255,6 +255,13 @@ namespace Melvinix
                                 if (XmlFragment.SelectNodes("aml:lieuediteur[./aml:editeur/@id='" + edt + "']", ns).Count > 1)
                                 {
                                     max1 = XmlFragment.SelectNodes("aml:lieuediteur[./aml:editeur/@id='" + edt + "']", ns).Count;
+                                    // Each publisher group counts its own places, and a group
+                                    // after another is set apart by " ; ".
+                                    cpt1 = 0;
+                                    if (i > 0)
+                                    {
+                                        addText(" ; ", Styles.normal);
+                                    }
                                     foreach (XmlNode lieved in XmlFragment.SelectNodes("aml:lieuediteur[./aml:editeur/@id='" + edt + "']", ns))
                                     {
                                         cpt1++;
@@ -272,10 +279,6 @@ namespace Melvinix
                                             addLieuEditeur(lieved.SelectSingleNode("aml:editeur", ns).InnerText, lieved.SelectSingleNode("aml:editeur", ns).Attributes["crochet"].Value, lieved.SelectSingleNode("aml:editeur", ns).Attributes["id"].Value, "editeurs");
 
                                         }
-                                        // cpt1 is not reset between publisher groups, so only the
-                                        // first such group is separated and closed as described; a
-                                        // second group starts with cpt1 already above its own
-                                        // max1.
                                         lieved.Attributes["done"].Value = "1";
                                         i++;
                                     }

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
-using Anais;
 
 namespace Melvinix.Rtf
 {
@@ -21,7 +20,7 @@ namespace Melvinix.Rtf
 			this.rtfSequence.Append(@"\rtf\ansi\deff0");
 			this.rtfSequence.Append(@"{\fonttbl{\f0\froman Times New Roman;}{\f1\fdecor Symbol;}" +
 			@"{\f2\fswiss Helv;}}");
-			this.rtfSequence.Append(@"{\colortbl;\red0\green0\blu\red0\green0\blue255;\red0\green255\blue255;\red0\green255\blue0;" +
+			this.rtfSequence.Append(@"{\colortbl;\red0\green0\blue0;\red0\green0\blue255;\red0\green255\blue255;\red0\green255\blue0;" +
 			@"\red255\green0\blue255;\red255\green0\blue0;\red255\green255\blue0;\red255\green255\blue255;}");
 			Dictionary<String, String> Properties = new Dictionary<string, string>();
 			// Style numbers follow the order entries are read back from the dictionary; VALBERIO
