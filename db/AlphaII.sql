@@ -33,7 +33,7 @@ CREATE TABLE spNom (spNomID int PRIMARY KEY, spNomIDsuGenCreator int, spNomNomFa
     spNomDateNaissance nvarchar(20), spNomDateDeces nvarchar(20), spNomNomNaked nvarchar(100), spNomPrenomNaked nvarchar(100), spNomDeprecated int DEFAULT 0);
 CREATE TABLE ppFct (ppFctID int PRIMARY KEY, ppFctTexte nvarchar(100), ppFctClas int);
 CREATE TABLE xdRsp (xdRspIDsdDpt int, xdRspRang int, xdRspIDspNom int, xdRspIDppFct int);
-CREATE TABLE xdRsn (xdRsnIDsdDpt int, xdRsnRgxdRsp int, xdRsnRang int, xdRsnNote nvarchar(200));
+CREATE TABLE xdRsn (xdRsnIDsdDpt int, xdRsnRgxdRsp int, xdRsnRang int, xdRsnIDpgLng int, xdRsnNote nvarchar(200));
 CREATE TABLE sdCle (sdCleID int PRIMARY KEY, sdCleIDsuGenCreator int, sdCleTexteCle nvarchar(200), sdCleTexteCleNaked nvarchar(200),
     sdCleDeprecated int DEFAULT 0, sdCleDeprecationForTable nvarchar(50));
 CREATE TABLE xdCle (xdCleIDsdDpt int, xdCleRang int, xdCleNiveau int, xdCleIDrefTable int, xdCleRefTable nvarchar(10));
