@@ -101,7 +101,7 @@ namespace Melvinix.Tests
             Assert.Equal(new TimeSpan(2, 0, 0), march.Days[4].TimeDifference);
             Assert.Equal(year.Months.Aggregate(TimeSpan.Zero, (t, m) => t + m.TimeDifference), year.TimeDifference);
             Assert.Equal(DateTime.Today.Month, new YearReport("7", DateTime.Today.Year).Months.Count);
-            Assert.DoesNotContain(new YearReport("x", 2020).Months.SelectMany(m => m.Days), d => d.ContractTime > TimeSpan.Zero);
+            Assert.Throws<ArgumentException>(() => new YearReport("x", 2020));
         }
     }
 }
