@@ -65,7 +65,7 @@ INSERT INTO rchCrt VALUES (1,'Titre',1,'sdDptTitre',NULL,NULL,NULL,1,NULL,NULL,'
 -- Newsletters and linked files
 INSERT INTO acTus VALUES (1,'Exposition','Une exposition Verhaeren.',2020,5,1,1,7), (2,'Colloque','Un colloque.',2020,6,1,1,7), (3,'Autre','Hors lettre.',2020,6,2,1,8);
 INSERT INTO xdPrp VALUES (1,63,'villes-tentaculaires'), (1,70,'https://youtube.example/v/1');
-INSERT INTO lfInf VALUES ('ML 00001/0001','Poeme.pdf','Le poème',0), ('ML 00001/0001','couverture.jpg','La couverture',1);
+INSERT INTO lfInf VALUES ('ML 00001/0001','Poeme.pdf','Le poème',0), ('ML 00001/0001','couverture.jpg','La couverture',1), ('ML 00002/0001','Lettre.PDF','Une lettre',0);
 -- Staff time: employee 7; contract of 8h (480 min) Monday to Friday from 2019 on, open-ended
 INSERT INTO suQuo VALUES (7,480,1,2019,1,1,0,0,0), (7,480,2,2019,1,1,0,0,0), (7,480,3,2019,1,1,0,0,0), (7,480,4,2019,1,1,0,0,0), (7,480,5,2019,1,1,0,0,0);
 INSERT INTO cgsTyp VALUES (1,'Congé','conge.png','C'), (2,'Récupération','recup.png','R'), (3,'Jour férié','ferie.png','F'), (4,'Mission','mission.png','M');
