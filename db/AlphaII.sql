@@ -36,7 +36,7 @@ CREATE TABLE xdRsp (xdRspIDsdDpt int, xdRspRang int, xdRspIDspNom int, xdRspIDpp
 CREATE TABLE xdRsn (xdRsnIDsdDpt int, xdRsnRgxdRsp int, xdRsnRang int, xdRsnIDpgLng int, xdRsnNote nvarchar(200));
 CREATE TABLE sdCle (sdCleID int PRIMARY KEY, sdCleIDsuGenCreator int, sdCleTexteCle nvarchar(200), sdCleTexteCleNaked nvarchar(200),
     sdCleDeprecated int DEFAULT 0, sdCleDeprecationForTable nvarchar(50));
-CREATE TABLE xdCle (xdCleIDsdDpt int, xdCleRang int, xdCleNiveau int, xdCleIDrefTable int, xdCleRefTable nvarchar(10));
+CREATE TABLE xdCle (xdCleIDsdDpt int, xdCleRang int, xdCleNiveau int, xdCleIDrefTable int, xdCleRefTable nvarchar(10), xdCleIDsdCle int);
 CREATE TABLE pgPro (pgProID int PRIMARY KEY, pgProIDsuGenCreator int, pgProTexte nvarchar(200), pgProDeprecated int DEFAULT 0);
 CREATE TABLE xrPro (xrProIDsrGen int, xrProRang int, xrProIDpgPro int, xrProTexte nvarchar(200));
 CREATE TABLE xdPro (xdProIDsdDpt int, xdProRang int, xdProIDpgPro int);

@@ -48,7 +48,7 @@ INSERT INTO stNom VALUES (1,'Martin','Anne','martin','anne');
 INSERT INTO sdDpt VALUES (1,'ML 00001/0001','Les Villes tentaculaires','les-villes-tentaculaires','villes tentaculaires',1,0),
  (2,'ML 00002/0001','Le Cloître','le-cloitre','cloitre',1,1), (3,'AP 00003','Portrait à la mer','portrait-a-la-mer','portrait a la mer',2,0);
 INSERT INTO xdRsp VALUES (1,1,1,1), (2,1,1,1), (3,1,2,2), (3,2,1,2);
-INSERT INTO xdCle VALUES (1,1,1,1,'sdCle'), (3,1,1,1,'sdCle'), (2,1,1,3,'spNom');
+INSERT INTO xdCle VALUES (1,1,1,1,'sdCle',1), (3,1,1,1,'sdCle',1), (2,1,1,3,'spNom',NULL);
 INSERT INTO xtVil VALUES (1,1,1);
 INSERT INTO xdRsn VALUES (1,1,1,1,'première édition');
 INSERT INTO xrPro VALUES (1,1,1,'lot 1');
@@ -61,7 +61,7 @@ INSERT INTO dcLin VALUES (3,2,1,'portrait.jpg','Portrait');
 -- Quick search masks
 INSERT INTO rchCrt VALUES (1,'Titre',1,'sdDptTitre',NULL,NULL,NULL,1,NULL,NULL,'T',1,0,0),
  (2,'Auteur',2,'spNomNomFamille','spNom','xdRsp','spNomNomFamille',0,'spNomPrenoms',NULL,'A',2,1,0),
- (3,'Mot-clé',3,'sdCleTexteCleNaked','sdCle',NULL,NULL,0,NULL,NULL,'M',3,0,1);
+ (3,'Nom',3,'spNomNomNaked','spNom','xdRsp','spNomNomNaked',0,NULL,NULL,'N',3,0,1);
 -- Newsletters and linked files
 INSERT INTO acTus VALUES (1,'Exposition','Une exposition Verhaeren.',2020,5,1,1,7), (2,'Colloque','Un colloque.',2020,6,1,1,7), (3,'Autre','Hors lettre.',2020,6,2,1,8);
 INSERT INTO xdPrp VALUES (1,63,'villes-tentaculaires'), (1,70,'https://youtube.example/v/1');
