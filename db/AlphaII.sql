@@ -39,7 +39,7 @@ CREATE TABLE sdCle (sdCleID int PRIMARY KEY, sdCleIDsuGenCreator int, sdCleTexte
 CREATE TABLE xdCle (xdCleIDsdDpt int, xdCleRang int, xdCleNiveau int, xdCleIDrefTable int, xdCleRefTable nvarchar(10), xdCleIDsdCle int);
 CREATE TABLE pgPro (pgProID int PRIMARY KEY, pgProIDsuGenCreator int, pgProTexte nvarchar(200), pgProDeprecated int DEFAULT 0);
 CREATE TABLE xrPro (xrProIDsrGen int, xrProRang int, xrProIDpgPro int, xrProTexte nvarchar(200));
-CREATE TABLE xdPro (xdProIDsdDpt int, xdProRang int, xdProIDpgPro int);
+CREATE TABLE xdPro (xdProIDsdDpt int, xdProRang int, xdProIDpgPro int, xdProDate nvarchar(20), xdProComm nvarchar(200));
 CREATE TABLE stNom (stNomID int PRIMARY KEY, stNomNomFamille nvarchar(100), stNomPrenom nvarchar(100), stNomNomFamilleNaked nvarchar(100), stNomPrenomNaked nvarchar(100));
 CREATE TABLE xdDst (xdDstIDsdDpt int, xdDstRang int, xdDstIDstNom int);
 CREATE TABLE dcLin (dcLinIDFiche int, dcLinIDBase int, dcLintype int, dcLinTexte nvarchar(200), dcLinTitre nvarchar(200));

@@ -1,8 +1,8 @@
 -- Test data loaded into the SQL Server stand-in after db/AlphaII.sql; each test owns its rows.
 -- A small catalogue database (dbTableDb 2) with final table sdDpt, described by the metadata
-INSERT INTO dbTable VALUES (1,'sdDpt',2,1,NULL,NULL,NULL,NULL), (2,'xdRsp',2,0,NULL,'xdRspRang',NULL,NULL), (3,'xdCle',2,0,NULL,'xdCleRang','xdCleNiveau',NULL),
+INSERT INTO dbTable VALUES (1,'sdDpt',2,1,'sdDptID',NULL,NULL,NULL), (2,'xdRsp',2,0,NULL,'xdRspRang',NULL,NULL), (3,'xdCle',2,0,NULL,'xdCleRang','xdCleNiveau',NULL),
  (4,'xtVil',2,0,NULL,'xtVilRang',NULL,NULL), (5,'xdRsn',2,0,NULL,'xdRsnRang',NULL,2), (6,'xrPro',2,0,'xrProIDsrGen','xrProRang',NULL,NULL),
- (7,'xtDif',2,0,NULL,'xtDifRang',NULL,NULL), (8,'xdPro',2,0,NULL,'xdProRang',NULL,NULL), (9,'xdDst',2,0,NULL,'xdDstRang',NULL,NULL),
+ (7,'xtDif',2,0,NULL,'xtDifRang',NULL,NULL), (8,'xdPro',2,0,NULL,NULL,NULL,NULL), (9,'xdDst',2,0,NULL,'xdDstRang',NULL,NULL),
  (20,'pgVil',4,1,NULL,NULL,NULL,NULL);
 -- id, table, field, name, name2, lookup table, cross name, editable, combo order, del/upd, default, order, subzone of, naked, naked2, plain text
 INSERT INTO dbZone (dbZoneID, dbZoneIDdbTable, dbZoneIDdbField, dbZoneName, dbZoneName2, dbZoneTableName, dbZoneCrossName, dbZoneBoolIsEditable,
@@ -21,6 +21,8 @@ INSERT INTO dbZone (dbZoneID, dbZoneIDdbTable, dbZoneIDdbField, dbZoneName, dbZo
  (12,8,8,'pgProTexte',NULL,'pgPro',NULL,0,NULL,0,'1',1,NULL,'pgProTexte',NULL,0),
  (13,9,10,'stNomNomFamille','stNomPrenom','stNom',NULL,0,NULL,0,'1',1,NULL,'stNomNomFamilleNaked','stNomPrenomNaked',1),
  (14,5,7,'pgLngNom',NULL,'pgLng','xdRsnIDpgLng',0,NULL,0,'1',1,NULL,NULL,NULL,0),
+ (15,5,NULL,'xdRsnRgxdRsp',NULL,NULL,NULL,0,NULL,1,'1',0,NULL,NULL,NULL,0),
+ (16,8,8,'xdProDate',NULL,NULL,NULL,0,NULL,0,NULL,2,NULL,NULL,NULL,0), (17,8,8,'xdProComm',NULL,NULL,NULL,0,NULL,0,NULL,3,NULL,NULL,NULL,0),
  (21,20,NULL,'pgVilNomFr',NULL,'pgVil',NULL,0,NULL,0,NULL,1,NULL,NULL,NULL,0),
  (22,20,NULL,'exPosTitre','exPosAnnee','exPos',NULL,0,NULL,0,NULL,2,NULL,NULL,NULL,0),
  (23,20,NULL,'pgLngNom',NULL,'pgLng',NULL,0,NULL,0,NULL,3,NULL,NULL,NULL,0),
@@ -52,12 +54,19 @@ INSERT INTO xdCle VALUES (1,1,1,1,'sdCle',1), (3,1,1,1,'sdCle',1), (2,1,1,3,'spN
 INSERT INTO xtVil VALUES (1,1,1);
 INSERT INTO xdRsn VALUES (1,1,1,1,'première édition');
 INSERT INTO xrPro VALUES (1,1,1,'lot 1');
-INSERT INTO xdPro VALUES (2,1,2);
+INSERT INTO xdPro VALUES (2,1,2,'1999','don');
 INSERT INTO xtDif VALUES (1,1,1);
 INSERT INTO xoInc VALUES (1,2);
 INSERT INTO xdDst VALUES (3,1,1);
 INSERT INTO xdRep VALUES (3);
 INSERT INTO dcLin VALUES (3,2,1,'portrait.jpg','Portrait');
+-- Record 4 is edited by the record tests; sdCle 10 to 13 and stOrg 10 to 11 are corrected by the correction tests
+INSERT INTO spNom VALUES (4,0,'Elskamp','Max',1,'1862','1931','elskamp','max',0);
+INSERT INTO sdDpt VALUES (4,'ML 00004','Chansons','chansons','chansons',1,0);
+INSERT INTO xdRsp VALUES (4,1,4,1);
+INSERT INTO sdCle VALUES (10,0,'Zzcorr A','zzcorr-a',0,NULL), (11,0,'Zzcorr a','zzcorr-a',0,NULL), (12,0,'Zzcorr b','zzcorr-b',0,NULL), (13,0,'Zzcorr c','zzcorr-c',0,NULL);
+INSERT INTO xdCle VALUES (50,1,1,11,'sdCle',11), (51,1,1,10,'sdCle',10), (51,1,1,12,'sdCle',12), (52,1,1,13,'sdCle',13);
+INSERT INTO stOrg VALUES (10,0,'Ancien nom'), (11,0,'Liste A');
 -- Quick search masks
 INSERT INTO rchCrt VALUES (1,'Titre',1,'sdDptTitre',NULL,NULL,NULL,1,NULL,NULL,'T',1,0,0),
  (2,'Auteur',2,'spNomNomFamille','spNom','xdRsp','spNomNomFamille',0,'spNomPrenoms',NULL,'A',2,1,0),
