@@ -15,4 +15,5 @@ for i in $(seq 1 50); do
     if grep -q listening /tmp/stub-sqlserver.log && (exec 3<>/dev/tcp/127.0.0.1/80) 2>/dev/null; then exit 0; fi
     sleep 0.2
 done
-echo "stand-ins did not start:" >&2; cat /tmp/stub-sqlserver.log /tmp/stub-www.log >&2; exit 1
+echo "stand-ins did not start:" >&2; cat /tmp/stub-sqlserver.log /tmp/stub-www.log >&2
+kill $(cat "$here/.pids") 2>/dev/null; rm -f "$here/.pids"; exit 1

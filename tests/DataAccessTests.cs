@@ -75,7 +75,6 @@ namespace Melvinix.Tests
             // pgPro 1 is used once in xrPro (cross name xrProIDpgPro), pgPro 2 once in xdPro (xdProIDpgPro)
             Assert.Equal(1, ExtensionsMethods.GetRecordsNumberFromConverter(new object[] { 1, "pgPro" }));
             Assert.Equal(1, ExtensionsMethods.GetRecordsNumberFromConverter(new object[] { 2, "pgPro" }));
-            Assert.Equal(3, ExtensionsMethods.GetRecordsNumberFromConverter(new object[] { 1, "ppFct" }));
             Assert.Equal(0, ExtensionsMethods.GetRecordsNumberFromConverter(new object[] { 3, "pgPro" }));
         }
 

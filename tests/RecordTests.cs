@@ -42,6 +42,9 @@ namespace Melvinix.Tests
             again.ds.Tables["xdRsp"].Select("xdRspRang=2")[0].Delete();
             again.SqlDataAdapters["xdRsp"].Update(again.ds, "xdRsp");
             Assert.Single(new DbRecord("4", null, "2", 5).ds.Tables["xdRsp"].Rows);
+            // the first copy still holds the row that is gone: its delete reports no row
+            ds.Tables["xdRsp"].Select("xdRspRang=2")[0].Delete();
+            Assert.Throws<DBConcurrencyException>(() => record.SqlDataAdapters["xdRsp"].Update(ds, "xdRsp"));
 
             DataRow person = again.ds.Tables["spNom"].NewRow();
             person.ItemArray = new object[] { 40, 5, "Nouveau", "Nom", null, 1, "1900", "1990" };

@@ -80,6 +80,7 @@ namespace Melvinix.Tests
             var found = GetDataTableFromAdvancedSearch(new List<SearchCriterionAdvancedGroup> { Group("+", Title("le*")) }, out equation);
             Assert.Equal(new[] { 1, 2 }, found.Rows.Cast<DataRow>().Select(r => (int)r["id"]).OrderBy(i => i));
             Assert.Equal("( select sdDpt.sdDptID as id  from sdDpt where sdDptTitre like 'le%%')", equation.ToString());
+            Assert.Equal(new[] { 1, 2 }, Advanced(null, Group("-", Title("le"))));
             Assert.Empty(Advanced(null, Group("+", Title("le")), Group("∩", Author("rolin"))));
             Assert.Equal(new[] { 1, 2, 3 }, Advanced(null, Group("+", Title("le")), Group("U", Author("rolin"))));
             Assert.Equal(new[] { 1, 2 }, Advanced(null, Group("+", Author("verhaeren")), Group("\\", Author("rolin"))));
