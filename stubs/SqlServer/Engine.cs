@@ -9,7 +9,7 @@ using Microsoft.Data.Sqlite;
 
 namespace SqlServerStandIn;
 
-public enum ColumnKind { Int, BigInt, Float, NVarChar, Xml }
+public enum ColumnKind { Int, NVarChar, Xml }
 
 public class Column
 {
@@ -238,18 +238,14 @@ public class Database
         var values = result.Rows.Select(r => r[i]).Where(v => v != null).ToList();
         var column = result.Columns[i];
         declared = (declared ?? "").ToUpperInvariant();
-        if (values.Any(v => v is string || v is byte[]))
+        if (values.Any(v => !(v is long)))
         {
             column.Kind = ColumnKind.NVarChar;
             foreach (var row in result.Rows)
                 if (row[i] != null && !(row[i] is string)) row[i] = Convert.ToString(row[i], CultureInfo.InvariantCulture);
             column.Max = values.Any(v => v.ToString().Length > 4000);
         }
-        else if (values.Any(v => v is double)) column.Kind = ColumnKind.Float;
-        else if (values.Count > 0) column.Kind = values.All(v => (long)v >= int.MinValue && (long)v <= int.MaxValue) ? ColumnKind.Int : ColumnKind.BigInt;
-        else if (declared.Contains("INT")) column.Kind = ColumnKind.Int;
-        else if (declared.Contains("REAL") || declared.Contains("FLOA") || declared.Contains("DOUB")) column.Kind = ColumnKind.Float;
-        else column.Kind = ColumnKind.NVarChar;
+        else column.Kind = values.Count > 0 || declared.Contains("INT") ? ColumnKind.Int : ColumnKind.NVarChar;
     }
 
     /// <summary>FOR XML PATH('row'), TYPE, ROOT('root'): one xml column, NULL when no row.</summary>

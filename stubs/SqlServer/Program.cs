@@ -201,25 +201,20 @@ public class RpcReader
         object value;
         switch (type)
         {
-            case 0x26: case 0x68: case 0x6D: // INTN, BITN, FLTN
+            case 0x26: // INTN
                 {
                     Byte();
                     int length = Byte();
-                    value = length == 0 ? null
-                        : type == 0x6D ? (length == 4 ? BitConverter.ToSingle(data, pos) : BitConverter.ToDouble(data, pos))
-                        : length == 1 ? data[pos] : length == 2 ? BitConverter.ToInt16(data, pos)
-                        : length == 4 ? BitConverter.ToInt32(data, pos) : (object)BitConverter.ToInt64(data, pos);
+                    value = length == 0 ? null : length == 4 ? BitConverter.ToInt32(data, pos) : (object)BitConverter.ToInt64(data, pos);
                     pos += length;
                     break;
                 }
-            case 0x38: value = BitConverter.ToInt32(data, pos); pos += 4; break; // INT4
-            case 0xE7: case 0xEF: case 0xA7: case 0xAF: // NVARCHAR, NCHAR, BIGVARCHAR, BIGCHAR
+            case 0xE7: // NVARCHAR
                 {
                     int max = UShort();
                     pos += 5; // collation
                     byte[] bytes = max == 0xFFFF ? Plp() : ShortLengthBytes();
-                    value = bytes == null ? null
-                        : type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes);
+                    value = bytes == null ? null : Encoding.Unicode.GetString(bytes);
                     break;
                 }
             default: throw new NotSupportedException($"RPC parameter type 0x{type:X2}");
@@ -334,8 +329,6 @@ public class TokenWriter
             switch (c.Kind)
             {
                 case ColumnKind.Int: B(0x26); B(4); break;
-                case ColumnKind.BigInt: B(0x26); B(8); break;
-                case ColumnKind.Float: B(0x6D); B(8); break;
                 case ColumnKind.Xml: B(0xF1); B(0); break;
                 default: B(0xE7); U16(c.Max ? 0xFFFF : 8000); ms.Write(CollationBytes); break;
             }
@@ -355,8 +348,6 @@ public class TokenWriter
         switch (c.Kind)
         {
             case ColumnKind.Int: if (v == null) B(0); else { B(4); I32(Convert.ToInt32(v)); } break;
-            case ColumnKind.BigInt: if (v == null) B(0); else { B(8); I64(Convert.ToInt64(v)); } break;
-            case ColumnKind.Float: if (v == null) B(0); else { B(8); ms.Write(BitConverter.GetBytes(Convert.ToDouble(v))); } break;
             default:
                 {
                     byte[] bytes = v == null ? null : Encoding.Unicode.GetBytes(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
