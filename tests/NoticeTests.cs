@@ -5,6 +5,11 @@ using Xunit;
 
 namespace Melvinix.Tests
 {
+    static class AuthorSpans
+    {
+        public static string WithoutAuthorSpans(this string html) => html.Replace("<span itemprop='author'>", "").Replace("</span>", "");
+    }
+
     public class NoticeTests
     {
         const string Aml = "http://www.archives.example/aml";
@@ -84,12 +89,12 @@ namespace Melvinix.Tests
             Assert.Equal("par Jean DUPONT, Paul MARTIN ; illustrations d'Anne LEROY ; traduit par Luc [DURAND]",
                 Html("<aml:responsabilites><aml:auteurs>" + Author("1", "Jean", "Dupont", "par", "auteur") + Author("2", "Paul", "Martin", "par", "auteur") +
                 Author("3", "Anne", "Leroy", "illustrations") + Author("5", "Luc", "Durand", "traduit par", "x", "4") +
-                "</aml:auteurs></aml:responsabilites>").Replace("<span itemprop='author'>", "").Replace("</span>", ""));
+                "</aml:auteurs></aml:responsabilites>").WithoutAuthorSpans());
             Assert.Equal("interview par Jean DUPONT ; sous la direction de Max DURAND ; [texte(s) de]par Léa MARTIN",
                 Html("<aml:responsabilites><aml:auteurs>" + Author("1", "Jean", "Dupont", "interview par", "auteur") + Author("2", "Max", "Durand", "sous la direction") +
-                Author("3", "Léa", "Martin", "par", "auteur") + "</aml:auteurs></aml:responsabilites>").Replace("<span itemprop='author'>", "").Replace("</span>", ""));
+                Author("3", "Léa", "Martin", "par", "auteur") + "</aml:auteurs></aml:responsabilites>").WithoutAuthorSpans());
             Assert.Equal("Dupont (dir.)", Html("<aml:responsabilites><aml:auteurs>" + Author("1", "(dir.)", "Dupont", "") + "</aml:auteurs></aml:responsabilites>")
-                .Replace("<span itemprop='author'>", "").Replace("</span>", "").Trim());
+                .WithoutAuthorSpans().Trim());
             Assert.Equal("Texte libre", Html("<aml:responsabilites>Texte libre</aml:responsabilites>"));
         }
 
@@ -97,7 +102,7 @@ namespace Melvinix.Tests
         public void ResponsibilitiesBracketCodesOnNames()
         {
             string Names(string code) => Html("<aml:responsabilites><aml:auteurs>" + Author("1", "Jean", "Dupont", "par", "auteur", code) + "</aml:auteurs></aml:responsabilites>")
-                .Replace("<span itemprop='author'>", "").Replace("</span>", "");
+                .WithoutAuthorSpans();
             Assert.Equal("[par Jean DUPONT]", Names("1"));
             Assert.Equal("par J[ean] DUPONT", Names("2"));
             Assert.Equal("par J[ean DUPONT]", Names("3"));

@@ -37,6 +37,7 @@ public class Database
     private readonly Dictionary<string, (List<string> parameters, string body)> procedures =
         new Dictionary<string, (List<string>, string)>(StringComparer.OrdinalIgnoreCase);
     private readonly object gate = new object();
+    private bool tablesChanged;
 
     public Database(string name)
     {
@@ -110,6 +111,9 @@ public class Database
             var results = new List<Result>();
             foreach (var statement in TSql.Split(batch))
                 Statement(statement, parameters, results);
+            // INFORMATION_SCHEMA.COLUMNS is read anew once a batch that created tables ends
+            if (tablesChanged) RefreshInformationSchema();
+            tablesChanged = false;
             return results;
         }
     }
@@ -177,7 +181,7 @@ public class Database
             ddl = Regex.Replace(ddl, @"\bnvarchar\s*\(\s*max\s*\)", "nvarchar", RegexOptions.IgnoreCase);
             ddl = Regex.Replace(ddl, @"\bnvarchar(\s*\(\s*\d+\s*\))?", "nvarchar$1 COLLATE CI", RegexOptions.IgnoreCase);
             Run(TSql.Rewrite(ddl, out _), null);
-            RefreshInformationSchema();
+            tablesChanged = true;
             return;
         }
         string sql = TSql.Rewrite(statement, out var forXml);
