@@ -13,6 +13,8 @@ namespace Melvinix
     {
         public bool paragraphNotEmpty;
         public List<String> ExcelCellsArray;
+        // The field written last in the current paragraph, whose end the group separator follows.
+        XmlNode lastField;
         public GroupNotice(XmlDocument xmlnotice, FormatNotice format, XmlNamespaceManager ns)
         {
             //Initialisation
@@ -86,10 +88,10 @@ namespace Melvinix
         {
             if (paragraphNotEmpty && NodeExists(actualNode, null))
             {
-                // Stops a doubled full stop. For example, a field ending "Paris." with separator
-                // ". " gives a single " " separator. Replace strips every dot in the separator,
-                // not just the first one.
-                if (actualNode.InnerText.EndsWith(".") && separator.StartsWith("."))
+                // Stops a doubled full stop. For example, a field ending "Paris." followed by a
+                // field with separator ". " gives a single " " separator. Replace strips every dot
+                // in the separator, not just the first one.
+                if (lastField.InnerText.EndsWith(".") && separator.StartsWith("."))
                 {
                     addText(separator.Replace(".", ""), Styles.normal);
                 }
@@ -117,6 +119,7 @@ namespace Melvinix
             if (NodeExists(node, null) || format == FormatNotice.xls)
             {
                 paragraphNotEmpty = true;
+                lastField = node;
                 XmlFragmentToNotice xmlFTN = new XmlFragmentToNotice(node, format, ns, "");
                 switch (format)
                 {

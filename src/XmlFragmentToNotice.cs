@@ -292,6 +292,7 @@ namespace Melvinix
                             addText(" ; ",Styles.normal);
                         }
                         cpt1 = 0;
+                        int firstPassEnd = i;
                         // Second pass: one place shared by several remaining publishers prints as
                         // "Place : Pub1 : Pub2".
                         foreach (XmlNode lieuediteur1 in XmlFragment.SelectNodes("aml:lieuediteur[./@done='0']", ns))
@@ -318,8 +319,9 @@ namespace Melvinix
                                 }
                             }
                         }
-                        // Same separator rule between the second and third passes.
-                        if (XmlFragment.SelectNodes("aml:lieuediteur[./@done='0']", ns).Count > 0 && i > 0)
+                        // " ; " joins the second pass to the third only if the second pass wrote
+                        // something and entries remain.
+                        if (XmlFragment.SelectNodes("aml:lieuediteur[./@done='0']", ns).Count > 0 && i > firstPassEnd)
                         {
                             addText(" ; ", Styles.normal);
                         }

@@ -53,19 +53,19 @@ namespace Melvinix.Tests
         [Fact]
         public void GroupNoticeWritesGroupsWithSeparatorsAndBlocks()
         {
-            Assert.Equal("ML 1/2<br/>Titre / Jean Dupont.. français<br/>", Group(FormatNotice.html).innerHtml.ToString());
-            Assert.Equal(@"{\b ML 1/2}\par {\i Titre} / Jean Dupont.. français\par ", Group(FormatNotice.rtf).innerRtf.ToString());
+            Assert.Equal("ML 1/2<br/>Titre / Jean Dupont. français<br/>", Group(FormatNotice.html).innerHtml.ToString());
+            Assert.Equal(@"{\b ML 1/2}\par {\i Titre} / Jean Dupont. français\par ", Group(FormatNotice.rtf).innerRtf.ToString());
             Assert.Equal(new[] { "ML 1/2", "Titre", "français", "Jean Dupont.", "" }, Group(FormatNotice.xls).ExcelCellsArray);
             Assert.Contains("français", Group(FormatNotice.pdf).innerPdf.Content);
         }
 
         [Fact]
-        public void GroupSeparatorDropsTheDotAfterAFieldEndingWithOne()
+        public void GroupSeparatorKeepsItsDotAfterAFieldWithoutOne()
         {
             var doc = new XmlDocument();
             doc.LoadXml("<aml:notice xmlns:aml='" + Aml + "'><aml:a exportGroup='1' exportGroupSeparator='' exportBlockSeparator='' exportblock=''>Paris</aml:a>" +
                 "<aml:b exportGroup='1' exportGroupSeparator='. ' exportBlockSeparator='' exportblock=''>Suite.</aml:b></aml:notice>");
-            Assert.Equal("Paris Suite.<br/>", new GroupNotice(doc, FormatNotice.html, Ns(doc)).innerHtml.ToString());
+            Assert.Equal("Paris. Suite.<br/>", new GroupNotice(doc, FormatNotice.html, Ns(doc)).innerHtml.ToString());
         }
 
         [Fact]
@@ -118,6 +118,9 @@ namespace Melvinix.Tests
                 Place("3", "L3", "20", "P2") + Place("4", "L4", "20", "P2") + "</aml:lieuxediteurs>")));
             Assert.Equal("L1 ; L2 : P1 ; L5 : P3 : P4 ; [L6] : P5 ; L7 : P6", Strip(Html("<aml:lieuxediteurs>" + Place("1", "L1", "10", "P1") + Place("2", "L2", "10", "P1") +
                 Place("5", "L5", "30", "P3") + Place("5", "L5", "40", "P4") + Place("6", "L6", "50", "P5", "-1") + Place("7", "L7", "60", "P6") + "</aml:lieuxediteurs>")));
+            Assert.Equal("Paris ; Bruxelles : Flammarion ; Gand ; Anvers : Hoste ; [Liège] : Dessain", Strip(Html("<aml:lieuxediteurs>" +
+                Place("1", "Paris", "7", "Flammarion") + Place("2", "Bruxelles", "7", "Flammarion") + Place("3", "Gand", "8", "Hoste") +
+                Place("4", "Anvers", "8", "Hoste") + Place("5", "Liège", "9", "Dessain", "-1") + "</aml:lieuxediteurs>")));
             Assert.Equal(" -  : P1", Strip(Html("<aml:lieuxediteurs>" + Place("1", "A déterminer", "10", "P1") + "</aml:lieuxediteurs>")));
         }
 
