@@ -10,7 +10,7 @@ namespace Melvinix
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             bool state = false;
-            if (!(value is DBNull) && value.ToString() == "-1")
+            if (value != null && !(value is DBNull) && value.ToString() == "-1")
             {
                 state = true;
             }
@@ -20,7 +20,7 @@ namespace Melvinix
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             int _value = 0;
-            if (!(value is DBNull) && ((bool)value))
+            if (value != null && !(value is DBNull) && ((bool)value))
             {
                 _value = -1;
             }

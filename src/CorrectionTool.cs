@@ -107,7 +107,7 @@ namespace Melvinix
                                     Exceptions.Add(sql.CommandText, ex);
                                 }
 
-                                if (CrossTableNames.Rows.Count == 0)
+                                if (CrossTableNames != null && CrossTableNames.Rows.Count == 0)
                                 {
                                     Exceptions.Add("CrossTableNames", new Exception("Le nom de la table à corriger doit être incorrect."));
                                 }
@@ -144,6 +144,7 @@ namespace Melvinix
         private void Update()
         {
             StringBuilder values = new StringBuilder("");
+            List<System.Data.SqlClient.SqlParameter> parameters = new List<System.Data.SqlClient.SqlParameter>();
             string dataType;
             foreach (KeyValuePair<string, object> correction in Corrections)
             {
@@ -173,7 +174,8 @@ namespace Melvinix
                     }
                     else
                     {
-                        values.Append(correction.Value.ToString());
+                        values.Append("@" + correction.Key);
+                        parameters.Add(new System.Data.SqlClient.SqlParameter("@" + correction.Key, correction.Value));
                     }
                 }
             }
@@ -181,6 +183,7 @@ namespace Melvinix
             if (values.Length > 0 && Exceptions.Count == 0)
             {
                 sql.CommandText = @"update " + ZoneTableName + " set " + values.ToString() + @" where " + ZoneTableName + @"ID=" + FalseDataID;
+                sql.StoredProcedureParameters = parameters.ToArray();
                 TrySql();
             }
 

@@ -194,11 +194,13 @@ namespace Melvinix
             Dictionary<string,Dictionary<string,int>> FilesAndOccurences = new Dictionary<string, Dictionary<string,int>>();
             foreach (string file in Directory.EnumerateFiles(FolderPath, "*."+FileExtension, SearchOption.AllDirectories))
             {
-                StreamReader sr = File.OpenText(file);
-                string s = sr.ReadToEnd();
-                Dictionary<string, int> iterperfile = FindOccurencesInString(s, ListCriteria);
-                if (iterperfile.Values.Sum() > 0) { FilesAndOccurences.Add(file, iterperfile); }
-                sr.Close();
+                using (StreamReader sr = File.OpenText(file))
+                {
+                    string s = sr.ReadToEnd();
+                    Dictionary<string, int> iterperfile = FindOccurencesInString(s, ListCriteria);
+                    if (iterperfile.Values.Sum() > 0) { FilesAndOccurences.Add(file, iterperfile); }
+                    sr.Close();
+                }
             }
             
             return FilesAndOccurences;
@@ -212,8 +214,9 @@ namespace Melvinix
             foreach (KeyValuePair<string,bool> kvp in ListCriteria.Where(c=>c.Value))
             {
                 int resultinfile=0;
-                string criterionStriped=kvp.Key.StripRichString();
-                string criterionSource = kvp.Key;
+                // The criterion is lowered like the text, and matched as plain text.
+                string criterionStriped=Regex.Escape(kvp.Key.ToLower().StripRichString());
+                string criterionSource = Regex.Escape(kvp.Key.ToLower());
                 if (criterionStriped != criterionSource) { criterionSource = "(" + criterionSource + "|" + criterionStriped + ")"; }
                 MatchCollection mc = Regex.Matches(StringToBeSearched,criterionSource);
                 foreach (Match m in mc)
@@ -272,6 +275,8 @@ namespace Melvinix
             {
                 int start = plainTextCriterion.IndexOf('\"');
                 int end = plainTextCriterion.IndexOf('\"', start + 1);
+                // A quote left open runs to the end of the text.
+                if (end < 0) { plainTextCriterion += "\""; end = plainTextCriterion.Length - 1; }
                 string unittext = plainTextCriterion.Substring(start + 1, end - start-1);
                 unittext = unittext.Replace("*", "%");
                 AddCriterion(ListCriteria, unittext);
@@ -451,9 +456,9 @@ namespace Melvinix
 
                     catch (Exception exp)
                     {
-                        WsResponse.Add("status", "error");
-                        WsResponse.Add("error", exp.Message);
-                        WsResponse.Add("equation", SqlCommand);
+                        WsResponse["status"] = "error";
+                        WsResponse["error"] = exp.Message;
+                        WsResponse["equation"] = SqlCommand;
                     }
                 }
             }
@@ -631,8 +636,8 @@ namespace Melvinix
             message.Subject = subject;
             message.SubjectEncoding = encoding;
             message.To.Add(recipient);
-            client.Send(message);
-            message.Dispose();
+            try { client.Send(message); }
+            finally { message.Dispose(); }
 
 
 

@@ -52,14 +52,14 @@ namespace Melvinix
                 }
                 else
                 {
-                    // Non
-                    DaysToCount = DateTime.DaysInMonth(year, month);
+                    // Non: a later month has no day passed yet
+                    DaysToCount = month > DateTime.Today.Month ? 0 : DateTime.DaysInMonth(year, month);
                 }
             }
             else
             {
-                // Non
-                DaysToCount = DateTime.DaysInMonth(year, month);
+                // Non: a later year has no day passed yet
+                DaysToCount = year > DateTime.Today.Year ? 0 : DateTime.DaysInMonth(year, month);
             }
 
             // Valider la durée de contrat de travail à effectuer sur chaque jour
@@ -387,7 +387,7 @@ namespace Melvinix
             TimeSpan nowTime;
             // This is the current clock time of day. It is used to close an open span only when
             // the day is today.
-            TimeSpan.TryParse(DateTime.Now.ToLongTimeString(), out nowTime);
+            TimeSpan.TryParse(DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture), out nowTime);
 
             // Vide avait la valeur zéro
             if (time1.Length > 0)

@@ -30,8 +30,8 @@ namespace Melvinix
 			SQL mySQL = new SQL("AlphaII");
 			mySQL.CommandText = "select dbTable.dbTableName from dbTable where dbTableDb="+dbIDSql+" and dbTableFinalField=1";
 			// Assumes exactly one table is flagged as the final table for this database; with
-			// none, Rows[0] throws.
-			this.centralTable = mySQL.GetDataTable().Rows[0]["dbTableName"].ToString();
+			// none, Rows[0] throws. A bad database id has none to look for.
+			this.centralTable = dbIDSql == "NULL" ? "" : mySQL.GetDataTable().Rows[0]["dbTableName"].ToString();
 			mySQL.CommandText = @"select dbField.dbFieldNamePublic, dbField.dbFieldID from dbField
             where dbFielddb=" + dbIDSql + @" and dbFieldGroup=0 and dbFielddcGroup>0
             order by dbField.dbFieldPosition";

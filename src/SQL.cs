@@ -85,21 +85,25 @@ namespace Melvinix
         public void DoDIU(bool SyncActivated = true)
         {
             Connection.Open();
-            RowsAffected = Command.ExecuteNonQuery();
-            Connection.Close();
+            try { RowsAffected = Command.ExecuteNonQuery(); }
+            finally { Connection.Close(); }
             if (SyncActivated)
             {
                 StringBuilder SqlEquation = new StringBuilder("");
                 if (StoredProcedureName.Length > 0)
                 {
                     SqlEquation.Append("exec " + StoredProcedureName + Environment.NewLine);
-                    for (int i = 0; i < StoredProcedureParameters.Length; i++)
+                    for (int i = 0; StoredProcedureParameters != null && i < StoredProcedureParameters.Length; i++)
                     {
                         SqlParameter sp = StoredProcedureParameters[i];
                         SqlEquation.Append(sp.ParameterName + "=");
-                        if (sp.SqlDbType == System.Data.SqlDbType.NVarChar)
+                        if (sp.SqlDbType == System.Data.SqlDbType.NVarChar || sp.Value is string)
                         {
                             SqlEquation.Append("N'" + sp.Value.ToString().Replace("'", "''") + "'");
+                        }
+                        else if (sp.Value is DateTime)
+                        {
+                            SqlEquation.Append("'" + ((DateTime)sp.Value).ToString("s") + "'");
                         }
                         else
                         {
@@ -109,7 +113,18 @@ namespace Melvinix
                         SqlEquation.Append(Environment.NewLine);
                     }
                 }
-                else { SqlEquation.Append(CommandText); }
+                else
+                {
+                    // Parameters of a text command are declared as variables, so the text replayed
+                    // on the other database still carries their values (DBNull leaves one NULL).
+                    foreach (SqlParameter sp in Command.Parameters)
+                    {
+                        SqlEquation.Append("declare " + sp.ParameterName + " nvarchar(max)");
+                        if (sp.Value != DBNull.Value) { SqlEquation.Append("=N'" + sp.Value.ToString().Replace("'", "''") + "'"); }
+                        SqlEquation.Append(";" + Environment.NewLine);
+                    }
+                    SqlEquation.Append(CommandText);
+                }
                 System.Threading.Thread SyncThread = new System.Threading.Thread(() => ExtensionsMethods.SynchronizeDataBases(SqlEquation.ToString(), true));
                 SyncThread.Start();
                 
@@ -120,8 +135,11 @@ namespace Melvinix
         {
             System.Xml.XmlDocument xml = new System.Xml.XmlDocument();
             Connection.Open();
-            xml.Load(Command.ExecuteXmlReader());
-            Connection.Close();
+            try
+            {
+                using (System.Xml.XmlReader reader = Command.ExecuteXmlReader()) { xml.Load(reader); }
+            }
+            finally { Connection.Close(); }
             return xml;
         }
         public DataTable GetDataTable() 
@@ -129,8 +147,8 @@ namespace Melvinix
             SqlDataAdapter sda = new SqlDataAdapter(Command);
             DataSet ds = new DataSet();
             Connection.Open();
-            sda.Fill(ds,"ds");
-            Connection.Close();
+            try { sda.Fill(ds,"ds"); }
+            finally { Connection.Close(); }
             return ds.Tables["ds"]; 
         }
     }    

@@ -537,7 +537,7 @@ namespace Melvinix
 
             foreach (DataRow zone in dtZones.Rows)
             {
-                if (dtZones.Rows.IndexOf(zone) > 0 && zone["dbTableName"].ToString() != finalZone)
+                if (dtZones.Rows.IndexOf(zone) > 0 && (zone["dbTableName"].ToString() != finalZone || zone["dbZoneTableName"].ToString() != ""))
                 {
                     structureSelect.Append(" union ");
                 }
@@ -615,16 +615,19 @@ namespace Melvinix
                 }
             }
             string currentRow = structureSelect.ToString();
+            // The position of each criterion is counted, as a word may be given twice.
+            int criterionIndex = -1;
             foreach (string criterion in ListCriteria)
             {
+                criterionIndex++;
                 readerDB.CommandText = "select dbo.GetNakedString('"+criterion.Replace("'","''")+"') as criterion";
                 string nakedcriterion = readerDB.GetDataTable().Rows[0]["criterion"].ToString();
                 string newRow = currentRow.Replace("pseudo_critere", nakedcriterion.Replace("'", "''"));
                
 
-              if (ListCriteria.IndexOf(criterion) < ListCriteria.Count - 1)
+              if (criterionIndex < ListCriteria.Count - 1)
                     {
-                    newRow = newRow.Replace("special_critere_cote", GetSQLSpecialCote(criterion, ListCriteria[ListCriteria.IndexOf(criterion) + 1]));
+                    newRow = newRow.Replace("special_critere_cote", GetSQLSpecialCote(criterion, ListCriteria[criterionIndex + 1]));
                 }
                 else
                         {
@@ -637,7 +640,7 @@ namespace Melvinix
 
         
                 EquationForPlainText.Append("(" + newRow + ")");
-                if (ListCriteria.IndexOf(criterion) < ListCriteria.Count - 1)
+                if (criterionIndex < ListCriteria.Count - 1)
                 {
                     EquationForPlainText.Append(" intersect ");
                 }

@@ -301,6 +301,13 @@ namespace Melvinix
                             if (XmlFragment.SelectNodes("aml:lieuediteur[./aml:lieu/@id='" + lieu1 + "' and ./@done='0']", ns).Count > 1)
                             {
                                 max1 = XmlFragment.SelectNodes("aml:lieuediteur[./aml:lieu/@id='" + lieu1 + "' and ./@done='0']", ns).Count;
+                                // Each place group counts its own publishers, and a group after
+                                // another of this pass is set apart by " ; ".
+                                cpt1 = 0;
+                                if (i > firstPassEnd)
+                                {
+                                    addText(" ; ", Styles.normal);
+                                }
                                 foreach (XmlNode lievedl in XmlFragment.SelectNodes("aml:lieuediteur[./aml:lieu/@id='" + lieu1 + "' and ./@done='0']", ns))
                                 {
                                     cpt1++;

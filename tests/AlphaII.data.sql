@@ -3,7 +3,7 @@
 INSERT INTO dbTable VALUES (1,'sdDpt',2,1,'sdDptID',NULL,NULL,NULL), (2,'xdRsp',2,0,NULL,'xdRspRang',NULL,NULL), (3,'xdCle',2,0,NULL,'xdCleRang','xdCleNiveau',NULL),
  (4,'xtVil',2,0,NULL,'xtVilRang',NULL,NULL), (5,'xdRsn',2,0,NULL,'xdRsnRang',NULL,2), (6,'xrPro',2,0,'xrProIDsrGen','xrProRang',NULL,NULL),
  (7,'xtDif',2,0,NULL,'xtDifRang',NULL,NULL), (8,'xdPro',2,0,NULL,NULL,NULL,NULL), (9,'xdDst',2,0,NULL,'xdDstRang',NULL,NULL),
- (20,'pgVil',4,1,NULL,NULL,NULL,NULL);
+ (20,'pgVil',4,1,NULL,NULL,NULL,NULL), (21,'pgVil',5,1,NULL,NULL,NULL,NULL);
 -- id, table, field, name, name2, lookup table, cross name, editable, combo order, del/upd, default, order, subzone of, naked, naked2, plain text
 INSERT INTO dbZone (dbZoneID, dbZoneIDdbTable, dbZoneIDdbField, dbZoneName, dbZoneName2, dbZoneTableName, dbZoneCrossName, dbZoneBoolIsEditable,
  dbZoneOrderInComboBox, dbZoneDelOrUpdUseful, dbZoneDefaultValue, dbZoneOrderIndbField, dbZoneIsSubZoneOfRefTable, dbZoneNameNaked, dbZoneName2Naked, dbZoneBoolIsPlainText) VALUES
@@ -27,7 +27,8 @@ INSERT INTO dbZone (dbZoneID, dbZoneIDdbTable, dbZoneIDdbField, dbZoneName, dbZo
  (22,20,NULL,'exPosTitre','exPosAnnee','exPos',NULL,0,NULL,0,NULL,2,NULL,NULL,NULL,0),
  (23,20,NULL,'pgLngNom',NULL,'pgLng',NULL,0,NULL,0,NULL,3,NULL,NULL,NULL,0),
  (24,20,NULL,'pgPayNom',NULL,'pgPay',NULL,0,'pgPayPfx',0,NULL,4,NULL,NULL,NULL,0),
- (25,20,NULL,'spNomNomFamille','spNomPrenoms','spNom',NULL,1,NULL,0,NULL,5,NULL,NULL,NULL,0);
+ (25,20,NULL,'spNomNomFamille','spNomPrenoms','spNom',NULL,1,NULL,0,NULL,5,NULL,NULL,NULL,0),
+ (26,21,NULL,'pgPayNom',NULL,'pgPay',NULL,0,NULL,0,NULL,1,NULL,'pgPayNom',NULL,1), (27,21,NULL,'pgPayPfx',NULL,'pgPay',NULL,0,NULL,0,NULL,2,NULL,'pgPayPfx',NULL,1);
 -- public fields: id, db, public name, group, dc group, position
 INSERT INTO dbField VALUES (1,2,'Cote',0,1,1), (2,2,'Titre',0,1,2), (3,2,'Support',0,1,3), (4,2,'Auteurs',0,1,4), (5,2,'Mots-Clés',0,1,5),
  (6,2,'Lieux',0,1,6), (7,2,'Notes',0,1,7), (8,2,'Provenance',0,1,8), (9,2,'Diffusion',0,1,9), (10,2,'Distribution',1,1,10);

@@ -101,6 +101,7 @@ namespace Melvinix.Tests
             Assert.Equal(new[] { "grand poète", "le", "la", "mer", "vent", "ciel", "soleil" }, criteria.Keys);
             Assert.Equal(new[] { "grand poète", "mer", "vent" }, criteria.Where(c => c.Value).Select(c => c.Key));
             Assert.True("\"a*b\"".SplitToDictionary().ContainsKey("a%b"));
+            Assert.Equal(new[] { "grand poète", "mer" }, "mer \"grand poète".SplitToDictionary().Keys);
 
             string folder = Path.Combine(Path.GetTempPath(), "melvinix-files-" + Guid.NewGuid());
             Directory.CreateDirectory(Path.Combine(folder, "sous"));
@@ -115,6 +116,8 @@ namespace Melvinix.Tests
 
             var accents = new Dictionary<string, bool> { { "été", true }, { "ete", false } };
             Assert.Equal(2, "L'été, ete et vété".FindOccurencesInString(accents)["été"]);
+            var upperAndSigns = new Dictionary<string, bool> { { "Mer", true }, { "c++", true } };
+            Assert.Equal(new[] { 2, 1 }, "La mer, la Mer et le C++ ou le C".FindOccurencesInString(upperAndSigns).Values);
             Assert.Equal("Ete a l'ecole", "Été à l'école".StripRichString());
         }
 

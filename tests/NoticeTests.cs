@@ -121,6 +121,8 @@ namespace Melvinix.Tests
             Assert.Equal("Paris ; Bruxelles : Flammarion ; Gand ; Anvers : Hoste ; [Liège] : Dessain", Strip(Html("<aml:lieuxediteurs>" +
                 Place("1", "Paris", "7", "Flammarion") + Place("2", "Bruxelles", "7", "Flammarion") + Place("3", "Gand", "8", "Hoste") +
                 Place("4", "Anvers", "8", "Hoste") + Place("5", "Liège", "9", "Dessain", "-1") + "</aml:lieuxediteurs>")));
+            Assert.Equal("L5 : P3 : P4 ; L8 : P7 : P8", Strip(Html("<aml:lieuxediteurs>" + Place("5", "L5", "30", "P3") + Place("5", "L5", "40", "P4") +
+                Place("8", "L8", "70", "P7") + Place("8", "L8", "80", "P8") + "</aml:lieuxediteurs>")));
             Assert.Equal(" -  : P1", Strip(Html("<aml:lieuxediteurs>" + Place("1", "A déterminer", "10", "P1") + "</aml:lieuxediteurs>")));
         }
 

@@ -109,7 +109,7 @@ namespace Melvinix.Tests
             var update = Tool("C", "stOrg", "10");
             update.Corrections = new Dictionary<string, object> { { "stOrgNom", "L'autre nom" }, { "stOrgIDsuGenCreator", 3 } };
             update.Execute();
-            Assert.Equal("update stOrg set stOrgNom='L''autre nom',stOrgIDsuGenCreator=3 where stOrgID=10", update.ExecutedSql[0]);
+            Assert.Equal("update stOrg set stOrgNom='L''autre nom',stOrgIDsuGenCreator=@stOrgIDsuGenCreator where stOrgID=10", update.ExecutedSql[0]);
             Assert.Equal(3, Query("select stOrgIDsuGenCreator from stOrg where stOrgNom='L''autre nom'").Rows[0][0]);
 
             var onTheFly = Tool("R", "stOrg", null);
@@ -140,6 +140,9 @@ namespace Melvinix.Tests
             Assert.Equal("Corrections", Error(Tool("C", "stOrg", "10")));
             Assert.Equal("ReplacementDataID", Error(Tool("R", "sdCle", "1", "a")));
             Assert.Equal("CrossTableNames", Error(Tool("S", "zzNone", "1")));
+            var typo = Tool("S", "sd'Cle", "1");
+            typo.Execute();
+            Assert.IsType<System.Data.SqlClient.SqlException>(typo.Exceptions.Values.Single());
         }
 
         [Fact]

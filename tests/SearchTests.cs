@@ -116,6 +116,7 @@ namespace Melvinix.Tests
         [Fact]
         public void PlainTextSearch()
         {
+            StringBuilder equation;
             Assert.Equal(new[] { 1 }, PlainText("tentaculaires"));
             Assert.Equal(new[] { 2 }, PlainText("Cloître"));
             Assert.Equal(new[] { 1, 2, 3 }, PlainText("Verhaeren"));
@@ -128,7 +129,8 @@ namespace Melvinix.Tests
             Assert.Equal(new[] { 3 }, PlainText("00003"));
             Assert.Equal(new[] { 3 }, PlainText("AP 00003"));
             Assert.Equal(new[] { 1 }, PlainText("villes"));
-            StringBuilder equation;
+            Assert.Equal(new[] { 1, 3 }, PlainText("mer", "verhaeren", "mer"));
+            Assert.Equal(new[] { 1 }, GetDataTableFromPlainText(new List<string> { "be" }, out equation, null, 0, "5").Rows.Cast<DataRow>().Select(r => (int)r["id"]));
             Assert.Equal(new[] { 3 }, GetDataTableFromPlainText(new List<string> { "portrait" }, out equation, new List<int> { 2 }).Rows.Cast<DataRow>().Select(r => (int)r["id"]));
             Assert.Empty(GetDataTableFromPlainText(new List<string> { "verhaeren" }, out equation, new List<int> { 2 }).Rows);
         }

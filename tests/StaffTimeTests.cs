@@ -36,11 +36,11 @@ namespace Melvinix.Tests
             Assert.True(day.WorkingTime > TimeSpan.Zero);
         }
 
-        static DataTable Contract()
+        static DataTable Contract(int lastYear = 2020)
         {
             var t = new DataTable();
             foreach (var c in new[] { "duration", "weekDay", "yearD", "monthD", "dayD", "yearF", "monthF", "dayF" }) t.Columns.Add(c, typeof(int));
-            for (int d = 1; d <= 5; d++) t.Rows.Add(480, d, 2019, 1, 1, 2020, 12, 31);
+            for (int d = 1; d <= 5; d++) t.Rows.Add(480, d, 2019, 1, 1, lastYear, 12, 31);
             return t;
         }
 
@@ -75,6 +75,11 @@ namespace Melvinix.Tests
             Assert.Contains("Mission : 2h0min (réunion)", month.Days[4].message.ToString());
             // 22 working days: +30min, -8h, recovery (0 and -8h taken back), -6h, 18 days without punches at -8h each
             Assert.Equal(new TimeSpan(0, 30, 0) - TimeSpan.FromHours(8 + 8 + 6 + 18 * 8), month.TimeDifference);
+
+            // a month to come has no day passed yet, so nothing is missing
+            var future = new MonthReport("7", DateTime.Today.Year + 1, 1, Contract(DateTime.Today.Year + 1), Leaves(), punches);
+            Assert.True(future.Days.All(d => d.IsWeekEndDay || d.IsNotPassedYet));
+            Assert.Equal(TimeSpan.Zero, future.TimeDifference);
         }
 
         [Fact]
