@@ -75,22 +75,22 @@ namespace Melvinix
             StringBuilder g = new StringBuilder("");
             StringBuilder d = new StringBuilder("");
             //définition du style
-            int pdfFontStyle = 0;
+            int pdfFontStyle = iTextSharp.text.Font.NORMAL;
             int pdfFontSize = 12;
             switch (style)
             {
                 case Styles.grand:
-                    pdfFontStyle = (int)iTextSharp.text.Font.BOLD;
+                    pdfFontStyle = iTextSharp.text.Font.BOLD;
                     pdfFontSize = 14;
                     break;
                 case Styles.gras:
-                    pdfFontStyle = (int)iTextSharp.text.Font.BOLD;
+                    pdfFontStyle = iTextSharp.text.Font.BOLD;
                     break;
                 case Styles.italique:
-                    pdfFontStyle = (int)iTextSharp.text.Font.ITALIC;
+                    pdfFontStyle = iTextSharp.text.Font.ITALIC;
                     break;
                 case Styles.petit:
-                    pdfFontStyle = (int)iTextSharp.text.Font.ITALIC;
+                    pdfFontStyle = iTextSharp.text.Font.ITALIC;
                     pdfFontSize = 10;
                     break;
                 case Styles.exposant:

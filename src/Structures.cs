@@ -41,10 +41,10 @@ namespace Melvinix
     /// </summary>
     public class YearReport
     {
-        public int Number = new int();
+        public int Number = 0;
         public List<MonthReport> Months = new List<MonthReport>();
         public int MonthsToCount= 12;
-        public TimeSpan TimeDifference = new TimeSpan();
+        public TimeSpan TimeDifference = TimeSpan.Zero;
         public YearReport(string employeeID, int year)
         {
             this.Number = year;
