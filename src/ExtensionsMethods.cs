@@ -136,8 +136,7 @@ namespace Melvinix
             cs.Write(cipherData, 0, cipherData.Length);
 
             cs.Close();
-            byte[] decryptedData = ms.ToArray();
-            return decryptedData;
+            return ms.ToArray();
         }
 
         /// <summary>
@@ -149,8 +148,8 @@ namespace Melvinix
         public static string Encrypt(this string clearText, string Password, bool forUrl = false)
         {
             byte[] clearBytes = Encoding.Unicode.GetBytes(clearText);
-            var s1 = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-            var pdb = new PasswordDeriveBytes(Password, s1);
+            var salt = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            var pdb = new PasswordDeriveBytes(Password, salt);
             byte[] encryptedData = AesWrite(Crypting.Encrypt, clearBytes, pdb.GetBytes(32), pdb.GetBytes(16));
             string cipherText = Convert.ToBase64String(encryptedData);
             if (forUrl)
@@ -180,8 +179,8 @@ namespace Melvinix
             {
                 cipherBytes = Convert.FromBase64String(cipherText);
             }
-            var s1 = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-            var pdb = new PasswordDeriveBytes(Password, s1);
+            var salt = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            var pdb = new PasswordDeriveBytes(Password, salt);
             byte[] decryptedData = AesWrite(Crypting.Decrypt, cipherBytes, pdb.GetBytes(32), pdb.GetBytes(16));
             string clearText = Encoding.Unicode.GetString(decryptedData);
             return clearText;
@@ -442,9 +441,9 @@ namespace Melvinix
                     {
                         byte[] response = client.UploadValues(SyncronizationUri, "POST", WsPostData);
                         string decodedResponse = System.Text.Encoding.UTF8.GetString(response);
-                        System.Xml.XmlDocument wecxml = new XmlDocument();
-                        wecxml.LoadXml(decodedResponse);
-                        System.Xml.XmlElement root = wecxml.DocumentElement;
+                        System.Xml.XmlDocument responseXml = new XmlDocument();
+                        responseXml.LoadXml(decodedResponse);
+                        System.Xml.XmlElement root = responseXml.DocumentElement;
                         string SyncResult = root.SelectSingleNode("status").InnerText;
                         WsResponse.Add("status", SyncResult);
                         if (SyncResult != "ok")
@@ -514,10 +513,10 @@ namespace Melvinix
                 {
                     try
                     {
-                        XmlDocument curriculum = new XmlDocument();
-                        curriculum.Load("http://www.archives.example/admin/linkedfiles.aspx?authorization=" + folder + "&cote=" + folderByCote);
-                        FoldersExist.Add(folder, Convert.ToBoolean(curriculum.DocumentElement.Attributes["FolderExists"].Value));
-                        foreach (XmlNode siteFile in curriculum.DocumentElement.ChildNodes)
+                        XmlDocument siteFileList = new XmlDocument();
+                        siteFileList.Load("http://www.archives.example/admin/linkedfiles.aspx?authorization=" + folder + "&cote=" + folderByCote);
+                        FoldersExist.Add(folder, Convert.ToBoolean(siteFileList.DocumentElement.Attributes["FolderExists"].Value));
+                        foreach (XmlNode siteFile in siteFileList.DocumentElement.ChildNodes)
                         {
                             DispatchFile(siteFile.SelectSingleNode("name").InnerText, folder, dbfilelist, cote,folderByCote,urlFolder);
                         }
