@@ -25,11 +25,11 @@ namespace Melvinix
                 DateTime aDate = startDate;
                 do
                 {
-                    DataRow aRightRow = datesRange.NewRow();
-                    aRightRow["Year"] = aDate.Year;
-                    aRightRow["Month"] = aDate.Month;
-                    aRightRow["Day"] = aDate.Day;
-                    datesRange.Rows.Add(aRightRow);
+                    DataRow aDateRow = datesRange.NewRow();
+                    aDateRow["Year"] = aDate.Year;
+                    aDateRow["Month"] = aDate.Month;
+                    aDateRow["Day"] = aDate.Day;
+                    datesRange.Rows.Add(aDateRow);
                     // Any time of day on startDate is kept. A day whose time is later than the
                     // time on endDate is not added.
                     aDate = aDate.AddDays(1);

@@ -22,12 +22,12 @@ namespace Melvinix
             // Every top-level child is marked done=0, so a field already written as another
             // field's block partner can be skipped later. The XmlDocument passed in is changed by
             // this.
-            XmlAttribute a;
-            foreach (XmlNode b in xmlnotice.DocumentElement.ChildNodes)
+            XmlAttribute done;
+            foreach (XmlNode field in xmlnotice.DocumentElement.ChildNodes)
             {
-                a = xmlnotice.CreateAttribute("done");
-                a.Value = "0";
-                b.Attributes.Append(a);
+                done = xmlnotice.CreateAttribute("done");
+                done.Value = "0";
+                field.Attributes.Append(done);
             }
             switch (format)
             {

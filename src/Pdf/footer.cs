@@ -45,7 +45,7 @@ namespace Melvinix.Pdf
             footer.AddCell(logoCell);
 
             // Footer font size in points.
-            int n = 7;
+            int fontSize = 7;
             iTextSharp.text.Paragraph p = new iTextSharp.text.Paragraph();
 
             // Only "plume" and "aspasia" get text; any other cas leaves an empty middle cell.
@@ -53,45 +53,45 @@ namespace Melvinix.Pdf
             {
                 case "plume" :
                     iTextSharp.text.Chunk chunk0 = new iTextSharp.text.Chunk("Institut Exemple - VALBERIO",
-                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), n, iTextSharp.text.Font.BOLD, iTextSharp.text.BaseColor.Black)
+                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), fontSize, iTextSharp.text.Font.BOLD, iTextSharp.text.BaseColor.Black)
                         );
                     p.Add(chunk0);
                     iTextSharp.text.Chunk chunk00 = new iTextSharp.text.Chunk(" (Maison Exemple)\n",
-                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), n, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.Black)
+                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), fontSize, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.Black)
                         );
                     p.Add(chunk00);
                     iTextSharp.text.Chunk chunk1 = new iTextSharp.text.Chunk("Rue Exemple 1 - 0000 Ville - Pays\n",
-                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), n, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.Black)
+                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), fontSize, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.Black)
                         );
                     p.Add(chunk1);
                     iTextSharp.text.Chunk chunk2 = new iTextSharp.text.Chunk("Tél. +00 0 000 00 00 - Fax + 00 0 000 00 01 - contact@archives.example - http://www.archives.example\n",
-                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), n, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.Black)
+                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), fontSize, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.Black)
                         );
                     p.Add(chunk2);
                     iTextSharp.text.Chunk chunk3 = new iTextSharp.text.Chunk("n° entreprise : 000000000 - n° de compte : 000-0000000-00",
-                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), n, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.Black)
+                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), fontSize, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.Black)
                         );
                     p.Add(chunk3);
                     break;
                 case "aspasia":
                     iTextSharp.text.Chunk chunk4 = new iTextSharp.text.Chunk("Extrait d'",
-                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), n, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.Black)
+                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), fontSize, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.Black)
                         );
                     p.Add(chunk4);
                     iTextSharp.text.Chunk chunk5 = new iTextSharp.text.Chunk("Aspasia",
-                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), n, iTextSharp.text.Font.BOLD, iTextSharp.text.BaseColor.Black)
+                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), fontSize, iTextSharp.text.Font.BOLD, iTextSharp.text.BaseColor.Black)
                         );
                     p.Add(chunk5);
                     iTextSharp.text.Chunk chunk6 = new iTextSharp.text.Chunk(" (une base de données de l'histoire des spectacles belges francophones)\n",
-                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), n, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.Black)
+                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), fontSize, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.Black)
                         );
                     p.Add(chunk6);
                     iTextSharp.text.Chunk chunk7 = new iTextSharp.text.Chunk("www.archives.example/aspasia\n\n",
-                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), n, iTextSharp.text.Font.BOLD, iTextSharp.text.BaseColor.Black)
+                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), fontSize, iTextSharp.text.Font.BOLD, iTextSharp.text.BaseColor.Black)
                         );
                     p.Add(chunk7);
                     iTextSharp.text.Chunk chunk8 = new iTextSharp.text.Chunk("Institut Exemple (Maison Exemple)",
-                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), n, iTextSharp.text.Font.BOLD, iTextSharp.text.BaseColor.Black)
+                        new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont("Helvetica", "Cp1252", false), fontSize, iTextSharp.text.Font.BOLD, iTextSharp.text.BaseColor.Black)
                         );
                     p.Add(chunk8);
                     break;
@@ -106,7 +106,7 @@ namespace Melvinix.Pdf
             // The leading blank lines push the page number toward the bottom of its cell, level
             // with the end of the text.
             iTextSharp.text.Chunk pageCount = new iTextSharp.text.Chunk("\n\n\n" + doc.PageNumber.ToString(),
-                iTextSharp.text.FontFactory.GetFont("Helvetica", n));
+                iTextSharp.text.FontFactory.GetFont("Helvetica", fontSize));
             iTextSharp.text.pdf.PdfPCell pageCell = new iTextSharp.text.pdf.PdfPCell(new iTextSharp.text.Phrase(pageCount));
             pageCell.Border = 0;
             pageCell.HorizontalAlignment = iTextSharp.text.Element.ALIGN_RIGHT;
