@@ -86,8 +86,7 @@ namespace Melvinix
                 }
                 if (searchedCriterion.initiale == "W")
                 {
-                    int j;
-                    j = 0;
+                    int j = 0;
                     EquationForSearch.Append(" (");
                     foreach (DataRow mask in dtForMasks.Rows)
                     {
@@ -500,8 +499,7 @@ namespace Melvinix
                 union
                 select xdrep.xdRepIDsdDpt from xdRep)");
             }
-            DataTable tblFromAdvancedSearch = ExecuteGetIDFromSQLEquationStoredProcedure(EquationForAdvancedSearch.ToString(), userID, dbID);
-            return tblFromAdvancedSearch;
+            return ExecuteGetIDFromSQLEquationStoredProcedure(EquationForAdvancedSearch.ToString(), userID, dbID);
         }
       
         public static DataTable GetDataTableFromPlainText(List<string> ListCriteria, out StringBuilder EquationForPlainText, List<int> IncludedZones=null, int userID=0, string dbID = "2")
@@ -645,8 +643,7 @@ namespace Melvinix
                     EquationForPlainText.Append(" intersect ");
                 }
             }
-            DataTable tblFromPlainText = ExecuteGetIDFromSQLEquationStoredProcedure(EquationForPlainText.ToString(), userID, dbID);
-            return tblFromPlainText;
+            return ExecuteGetIDFromSQLEquationStoredProcedure(EquationForPlainText.ToString(), userID, dbID);
 
         }
         // Common for advanced and plain text searches
@@ -672,17 +669,17 @@ namespace Melvinix
 
             readerDB.StoredProcedureParameters = new SqlParameter[] {equationParam,userIDParam, dbidParam };
 
-            DataTable tblFromToRun = new DataTable();
-            try { tblFromToRun = readerDB.GetDataTable(); }
-            catch { ;}
+            DataTable tblFromProcedure = new DataTable();
+            try { tblFromProcedure = readerDB.GetDataTable(); }
+            catch { }
 
-            return tblFromToRun;
+            return tblFromProcedure;
         }
 
         // common to plain text search and tooltips search 
         public static string GetSQLSpecialNomPrenom(string criterion, string nakedcriterion, string tableName)
         {
-            var readerDB1 = new SQL("AlphaII");
+            var readerDB = new SQL("AlphaII");
             StringBuilder resultPN1 = new StringBuilder("");
             StringBuilder resultPN2 = new StringBuilder("");
             StringBuilder resultPN3 = new StringBuilder("");
@@ -693,11 +690,11 @@ namespace Melvinix
             if (criterion.Contains(" "))
             {
                 nakedFirstname = criterion.Substring(0, criterion.IndexOf(" "));
-                readerDB1.CommandText = "select dbo.GetNakedString('" + nakedFirstname.Replace("'", "''") + "') as criterion";
-                nakedFirstname = readerDB1.GetDataTable().Rows[0]["criterion"].ToString().Replace("'", "''");
+                readerDB.CommandText = "select dbo.GetNakedString('" + nakedFirstname.Replace("'", "''") + "') as criterion";
+                nakedFirstname = readerDB.GetDataTable().Rows[0]["criterion"].ToString().Replace("'", "''");
                 nakedLastname = criterion.Substring(criterion.IndexOf(" ") + 1);
-                readerDB1.CommandText = "select dbo.GetNakedString('" + nakedLastname.Replace("'", "''") + "') as criterion";
-                nakedLastname = readerDB1.GetDataTable().Rows[0]["criterion"].ToString().Replace("'", "''");
+                readerDB.CommandText = "select dbo.GetNakedString('" + nakedLastname.Replace("'", "''") + "') as criterion";
+                nakedLastname = readerDB.GetDataTable().Rows[0]["criterion"].ToString().Replace("'", "''");
                 firstAndLastname = nakedLastname + "-" + nakedFirstname;
             } 
 
