@@ -283,7 +283,7 @@ namespace Melvinix
                         }
                         if (aDayReport.DayOffComments[i].Length > 0)
                         {
-                            aDayReport.message.Append(" (" + aDayReport.DayOffComments[i].ToString() + ")");
+                            aDayReport.message.Append(" (" + aDayReport.DayOffComments[i] + ")");
                         }
                         aDayReport.message.Append("\n");
                     }
