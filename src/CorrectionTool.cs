@@ -291,9 +291,9 @@ namespace Melvinix
                 where second." + tableFieldID + @"=base." + tableFieldID + @"
                 and second." + crossFieldName + @"=" + FalseDataID;
 
-                    foreach (string fieldNameUsefulForDoublonsSearch2 in fieldNamesUsefulForDoublonsSearch)
+                    foreach (string usefulFieldName in fieldNamesUsefulForDoublonsSearch)
                     {
-                        sql.CommandText += @" and second." + fieldNameUsefulForDoublonsSearch2 + @"=base." + fieldNameUsefulForDoublonsSearch2;
+                        sql.CommandText += @" and second." + usefulFieldName + @"=base." + usefulFieldName;
                     }
 
                     sql.CommandText += ")";
@@ -328,9 +328,9 @@ namespace Melvinix
 
             if (SqlEquationsForReplace.Count > 0 && Exceptions.Count == 0)
             {
-                foreach (string sqlEquationForReplace2 in SqlEquationsForReplace)
+                foreach (string equationForReplace in SqlEquationsForReplace)
                 {
-                    sql.CommandText = sqlEquationForReplace2;
+                    sql.CommandText = equationForReplace;
                     TrySql();
                 }
             }

@@ -621,7 +621,7 @@ namespace Melvinix
                             // Subset rows are tied to their parent on (record ID, rank), e.g.
                             // child column srInvRgsrGen matches parent srGenRang. Cascade rules
                             // delete or renumber the children with the parent.
-                            ForeignKeyConstraint foreignKeyConstraint1 = new ForeignKeyConstraint(
+                            ForeignKeyConstraint foreignKeyConstraint = new ForeignKeyConstraint(
                                 "fk" + CrossTable["dbTableName"].ToString(),
                                 new DataColumn[]{
                             ds.Tables[CrossTable["SubsetParent"].ToString()].Columns[CrossTable["SubsetParent"].ToString() + "ID" + finaltable],
@@ -629,9 +629,9 @@ namespace Melvinix
                                 new DataColumn[]{
                             ds.Tables[CrossTable["dbTableName"].ToString()].Columns[CrossTable["dbTableName"].ToString() + "ID" + finaltable],
                             ds.Tables[CrossTable["dbTableName"].ToString()].Columns[CrossTable["dbTableName"].ToString() + "Rg" + CrossTable["SubsetParent"].ToString()]});
-                            foreignKeyConstraint1.DeleteRule = Rule.Cascade;
-                            foreignKeyConstraint1.UpdateRule = Rule.Cascade;
-                            ds.Tables[CrossTable["dbTableName"].ToString()].Constraints.Add(foreignKeyConstraint1);
+                            foreignKeyConstraint.DeleteRule = Rule.Cascade;
+                            foreignKeyConstraint.UpdateRule = Rule.Cascade;
+                            ds.Tables[CrossTable["dbTableName"].ToString()].Constraints.Add(foreignKeyConstraint);
                         }
                         catch (Exception exception) { DataRelationExceptions.Add(CrossTable["dbTableName"].ToString(), exception); }
                     }

@@ -295,12 +295,12 @@ namespace Melvinix
                         int firstPassEnd = i;
                         // Second pass: one place shared by several remaining publishers prints as
                         // "Place : Pub1 : Pub2".
-                        foreach (XmlNode lieuediteur1 in XmlFragment.SelectNodes("aml:lieuediteur[./@done='0']", ns))
+                        foreach (XmlNode lieuediteur in XmlFragment.SelectNodes("aml:lieuediteur[./@done='0']", ns))
                         {
-                            String lieu1 = lieuediteur1.SelectSingleNode("aml:lieu", ns).Attributes["id"].Value;
-                            if (XmlFragment.SelectNodes("aml:lieuediteur[./aml:lieu/@id='" + lieu1 + "' and ./@done='0']", ns).Count > 1)
+                            String lieu = lieuediteur.SelectSingleNode("aml:lieu", ns).Attributes["id"].Value;
+                            if (XmlFragment.SelectNodes("aml:lieuediteur[./aml:lieu/@id='" + lieu + "' and ./@done='0']", ns).Count > 1)
                             {
-                                max1 = XmlFragment.SelectNodes("aml:lieuediteur[./aml:lieu/@id='" + lieu1 + "' and ./@done='0']", ns).Count;
+                                max1 = XmlFragment.SelectNodes("aml:lieuediteur[./aml:lieu/@id='" + lieu + "' and ./@done='0']", ns).Count;
                                 // Each place group counts its own publishers, and a group after
                                 // another of this pass is set apart by " ; ".
                                 cpt1 = 0;
@@ -308,20 +308,20 @@ namespace Melvinix
                                 {
                                     addText(" ; ", Styles.normal);
                                 }
-                                foreach (XmlNode lievedl in XmlFragment.SelectNodes("aml:lieuediteur[./aml:lieu/@id='" + lieu1 + "' and ./@done='0']", ns))
+                                foreach (XmlNode lieved in XmlFragment.SelectNodes("aml:lieuediteur[./aml:lieu/@id='" + lieu + "' and ./@done='0']", ns))
                                 {
                                     cpt1++;
                                     if (cpt1 == 1)
                                     {
-                                        addLieuEditeur(lievedl.SelectSingleNode("aml:lieu", ns).InnerText, lievedl.SelectSingleNode("aml:lieu", ns).Attributes["crochet"].Value, lievedl.SelectSingleNode("aml:lieu", ns).Attributes["id"].Value, "lieux");
+                                        addLieuEditeur(lieved.SelectSingleNode("aml:lieu", ns).InnerText, lieved.SelectSingleNode("aml:lieu", ns).Attributes["crochet"].Value, lieved.SelectSingleNode("aml:lieu", ns).Attributes["id"].Value, "lieux");
                                         addText(" : ", Styles.normal);
                                     }
-                                    addLieuEditeur(lievedl.SelectSingleNode("aml:editeur", ns).InnerText, lievedl.SelectSingleNode("aml:editeur", ns).Attributes["crochet"].Value, lievedl.SelectSingleNode("aml:editeur", ns).Attributes["id"].Value, "editeurs");
+                                    addLieuEditeur(lieved.SelectSingleNode("aml:editeur", ns).InnerText, lieved.SelectSingleNode("aml:editeur", ns).Attributes["crochet"].Value, lieved.SelectSingleNode("aml:editeur", ns).Attributes["id"].Value, "editeurs");
                                     if (cpt1 < max1)
                                     {
                                         addText(" : ", Styles.normal);
                                     }
-                                    lievedl.Attributes["done"].Value = "1";
+                                    lieved.Attributes["done"].Value = "1";
                                     i++;
                                 }
                             }
@@ -337,11 +337,11 @@ namespace Melvinix
                         // pairs separated by " ; "; max1 is counted before the loop because the
                         // done filter is evaluated once per SelectNodes call.
                         max1 = XmlFragment.SelectNodes("aml:lieuediteur[./@done='0']", ns).Count;
-                        foreach (XmlNode lieuediteur1 in XmlFragment.SelectNodes("aml:lieuediteur[./@done='0']", ns))
+                        foreach (XmlNode lieuediteur in XmlFragment.SelectNodes("aml:lieuediteur[./@done='0']", ns))
                         {
-                            addLieuEditeur(lieuediteur1.SelectSingleNode("aml:lieu", ns).InnerText, lieuediteur1.SelectSingleNode("aml:lieu", ns).Attributes["crochet"].Value, lieuediteur1.SelectSingleNode("aml:lieu", ns).Attributes["id"].Value, "lieux");
+                            addLieuEditeur(lieuediteur.SelectSingleNode("aml:lieu", ns).InnerText, lieuediteur.SelectSingleNode("aml:lieu", ns).Attributes["crochet"].Value, lieuediteur.SelectSingleNode("aml:lieu", ns).Attributes["id"].Value, "lieux");
                             addText(" : ", Styles.normal);
-                            addLieuEditeur(lieuediteur1.SelectSingleNode("aml:editeur", ns).InnerText, lieuediteur1.SelectSingleNode("aml:editeur", ns).Attributes["crochet"].Value, lieuediteur1.SelectSingleNode("aml:editeur", ns).Attributes["id"].Value, "editeurs");
+                            addLieuEditeur(lieuediteur.SelectSingleNode("aml:editeur", ns).InnerText, lieuediteur.SelectSingleNode("aml:editeur", ns).Attributes["crochet"].Value, lieuediteur.SelectSingleNode("aml:editeur", ns).Attributes["id"].Value, "editeurs");
                             cpt1++;
                             if (cpt1 < max1)
                             {
