@@ -198,7 +198,6 @@ namespace Melvinix
                     string s = sr.ReadToEnd();
                     Dictionary<string, int> iterperfile = FindOccurencesInString(s, ListCriteria);
                     if (iterperfile.Values.Sum() > 0) { FilesAndOccurences.Add(file, iterperfile); }
-                    sr.Close();
                 }
             }
             
