@@ -403,8 +403,8 @@ namespace Melvinix
             sql.CommandText = "select acTusID,acTusTitre,acTusBref,acTusAnnee,acTusMois,acTusJour,acTusIDacTca from acTus where ActusIDnwLtrToSend=@nwltrID" +
             " order by acTusAnnee desc,acTusMois desc,acTusJour desc,acTusID desc";
             sql.StoredProcedureParameters = new SqlParameter[] { new SqlParameter("@nwltrID", nwltrID ?? "") };
-            DataTable dt2 = sql.GetDataTable();
-            foreach (DataRow r in dt2.Rows)
+            DataTable dtNews = sql.GetDataTable();
+            foreach (DataRow r in dtNews.Rows)
             {
                 mailtext.Append(r["acTusTitre"].ToString() + " : \n" + r["acTusBref"].ToString() +
                " (http://www.archives.example/actualites/" + r["acTusID"].ToString() + ")\n\n");
