@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Data;
+using System.Data.SqlClient;
 using System.Windows;
 
 namespace Melvinix
@@ -144,7 +145,7 @@ namespace Melvinix
         private void Update()
         {
             StringBuilder values = new StringBuilder("");
-            List<System.Data.SqlClient.SqlParameter> parameters = new List<System.Data.SqlClient.SqlParameter>();
+            List<SqlParameter> parameters = new List<SqlParameter>();
             string dataType;
             foreach (KeyValuePair<string, object> correction in Corrections)
             {
@@ -175,7 +176,7 @@ namespace Melvinix
                     else
                     {
                         values.Append("@" + correction.Key);
-                        parameters.Add(new System.Data.SqlClient.SqlParameter("@" + correction.Key, correction.Value));
+                        parameters.Add(new SqlParameter("@" + correction.Key, correction.Value));
                     }
                 }
             }
